@@ -18,6 +18,24 @@ namespace DummyConfiguratorV2
             public int pkLevel;
             public Dictionary<int, string>[] equips;
             public int levelIndex;
+
+            // Matches 0, 1 and 2 are the guild creation, guild join and town PK branches, in the
+            // order LoadFromTarget reads them back; later matches stay as they are.
+            public string ReplaceLevelRandom(Match m)
+            {
+                levelIndex++;
+                int level, chance;
+                if (levelIndex == 0) { level = guildLevel; chance = Owner.numGuildChance.Value; }
+                else if (levelIndex == 1) { level = joinLevel; chance = Owner.numJoinChance.Value; }
+                else if (levelIndex == 2) { level = pkLevel; chance = Owner.numPKChance.Value; }
+                else return m.Value;
+                return "CHECKLEVELEX > " + (level - 1) + m.Groups[1].Value + chance;
+            }
+
+            public string ReplaceFallbackEquipment(Match m)
+            {
+                return Owner.BuildGearBlocks(equips);
+            }
         }
 
         private string ExtensionCall(string spec)

@@ -1,8 +1,14 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
+using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -355,5 +361,232 @@ namespace DummyConfiguratorV2
         public string Token = "";
         public string TokenExpires = "";
         public string LicenseExpire = "";
+    }
+    /// <summary>
+    /// This machine's code: a hash of the network adapters' physical addresses and the machine
+    /// name, the same from run to run.
+    /// </summary>
+    public static class LicenseUtil
+    {
+        public static string MachineCode()
+        {
+            var parts = NetworkInterface.GetAllNetworkInterfaces()
+                .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
+                .Select(n => n.GetPhysicalAddress().ToString())
+                .Where(a => a.Length > 0)
+                .OrderBy(a => a, StringComparer.Ordinal)
+                .ToList();
+            parts.Add(Environment.MachineName);
+            byte[] hash;
+            using (SHA256 sha = SHA256.Create())
+            {
+                hash = sha.ComputeHash(Encoding.UTF8.GetBytes(string.Join("|", parts.ToArray())));
+            }
+            string hex = BitConverter.ToString(hash).Replace("-", "").Substring(0, 16);
+            return hex.Substring(0, 4) + "-" + hex.Substring(4, 4) + "-" + hex.Substring(8, 4) + "-" + hex.Substring(12, 4);
+        }
+    }
+
+    /// <summary>
+    /// Talks to the licence server named by the LicenseServer setting and keeps the login state
+    /// as JSON under the user's application-data folder.
+    /// </summary>
+    public static class OnlineLicenseClient
+    {
+        public static string ShopUrl = ConfigurationManager.AppSettings["ShopUrl"] ?? "";
+
+        internal static string ServerUrl
+        {
+            get { return (ConfigurationManager.AppSettings["LicenseServer"] ?? "").TrimEnd('/') + "/"; }
+        }
+
+        internal static string DataFile(string name)
+        {
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DummyConfiguratorV2");
+            return Path.Combine(dir, name);
+        }
+
+        private static string StateFile
+        {
+            get { return DataFile("license.json"); }
+        }
+
+        public static OnlineLicenseState LoadState()
+        {
+            // A missing or unreadable file gives a new empty state.
+            try
+            {
+                if (File.Exists(StateFile))
+                {
+                    var state = new JavaScriptSerializer().Deserialize<OnlineLicenseState>(File.ReadAllText(StateFile, Encoding.UTF8));
+                    if (state != null)
+                    {
+                        state.Machine = state.Machine ?? "";
+                        state.License = state.License ?? "";
+                        state.Token = state.Token ?? "";
+                        state.TokenExpires = state.TokenExpires ?? "";
+                        return state;
+                    }
+                }
+            }
+            catch { }
+            return new OnlineLicenseState();
+        }
+
+        public static void SaveState(OnlineLicenseState state)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(StateFile));
+            File.WriteAllText(StateFile, new JavaScriptSerializer().Serialize(state), Encoding.UTF8);
+        }
+
+        public static OnlineLicenseResult Activate(string license, string machine)
+        {
+            return Post("activate", new { License = license, Machine = machine });
+        }
+
+        public static OnlineLicenseResult Verify(string token, string machine)
+        {
+            return Post("verify", new { Token = token, Machine = machine });
+        }
+
+        private static OnlineLicenseResult Post(string action, object body)
+        {
+            var serializer = new JavaScriptSerializer();
+            string answer;
+            try
+            {
+                using (var client = new WebClient())
+                {
+                    client.Encoding = Encoding.UTF8;
+                    client.Headers[HttpRequestHeader.ContentType] = "application/json";
+                    answer = client.UploadString(ServerUrl + action, serializer.Serialize(body));
+                }
+            }
+            catch (WebException ex)
+            {
+                // A refusal that comes with an error status still carries the server's answer.
+                answer = null;
+                if (ex.Response != null)
+                {
+                    try
+                    {
+                        using (var reader = new StreamReader(ex.Response.GetResponseStream(), Encoding.UTF8)) answer = reader.ReadToEnd();
+                    }
+                    catch { }
+                }
+                if (string.IsNullOrEmpty(answer))
+                    return new OnlineLicenseResult { Code = "network", Message = "连接授权服务器失败：" + ex.Message };
+            }
+            try
+            {
+                var result = serializer.Deserialize<OnlineLicenseResult>(answer);
+                if (result == null) throw new FormatException();
+                result.Code = result.Code ?? "";
+                result.Message = result.Message ?? "";
+                result.Token = result.Token ?? "";
+                result.TokenExpires = result.TokenExpires ?? "";
+                result.LicenseExpire = result.LicenseExpire ?? "";
+                return result;
+            }
+            catch (Exception)
+            {
+                return new OnlineLicenseResult { Code = "network", Message = "授权服务器返回的数据无法识别。" };
+            }
+        }
+
+        public static bool IsTokenValid(OnlineLicenseState state)
+        {
+            DateTime expires;
+            return state != null
+                && !string.IsNullOrEmpty(state.Token)
+                && string.Equals(state.Machine, LicenseUtil.MachineCode(), StringComparison.OrdinalIgnoreCase)
+                && DateTime.TryParse(state.TokenExpires, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out expires)
+                && expires > DateTime.UtcNow;
+        }
+
+        public static string LocalExpireText(string expires)
+        {
+            DateTime value;
+            if (!DateTime.TryParse(expires, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out value))
+                return expires;
+            return value.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+        }
+    }
+
+    /// <summary>
+    /// Reads the update manifest (Version, Url, ShopUrl) from the licence server and caches the
+    /// shop address it names.
+    /// </summary>
+    public static class UpdateClient
+    {
+        private static string ShopCacheFile
+        {
+            get { return OnlineLicenseClient.DataFile("shop.txt"); }
+        }
+
+        public static void LoadCachedShopUrl()
+        {
+            try
+            {
+                if (!File.Exists(ShopCacheFile)) return;
+                string url = File.ReadAllText(ShopCacheFile, Encoding.UTF8).Trim();
+                if (url.Length > 0) OnlineLicenseClient.ShopUrl = url;
+            }
+            catch { }
+        }
+
+        public static void CheckAndPrompt(IWin32Window owner)
+        {
+            const string title = "检查更新";
+            UpdateManifest manifest;
+            try
+            {
+                using (var client = new WebClient())
+                {
+                    client.Encoding = Encoding.UTF8;
+                    manifest = new JavaScriptSerializer().Deserialize<UpdateManifest>(client.DownloadString(OnlineLicenseClient.ServerUrl + "update"));
+                }
+                if (manifest == null || string.IsNullOrEmpty(manifest.Version)) throw new FormatException("更新信息无法识别。");
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(owner, "检查更新失败：\r\n" + ex.Message, title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            if (!string.IsNullOrEmpty(manifest.ShopUrl))
+            {
+                OnlineLicenseClient.ShopUrl = manifest.ShopUrl;
+                try
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(ShopCacheFile));
+                    File.WriteAllText(ShopCacheFile, manifest.ShopUrl, Encoding.UTF8);
+                }
+                catch { }
+            }
+            Version latest;
+            Version current = typeof(UpdateClient).Assembly.GetName().Version;
+            if (!Version.TryParse(manifest.Version, out latest) || latest <= current)
+            {
+                MessageBox.Show(owner, "已是最新版本。\r\n\r\n当前版本：" + current.ToString(3), title, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
+            if (MessageBox.Show(owner, "发现新版本 " + manifest.Version + "，当前版本 " + current.ToString(3) + "。\r\n\r\n是否打开下载页面？", title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+                return;
+            try
+            {
+                Process.Start(manifest.Url);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(owner, "打开下载页面失败：\r\n" + ex.Message, title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        internal sealed class UpdateManifest
+        {
+            public string Version = "";
+            public string Url = "";
+            public string ShopUrl = "";
+        }
     }
 }
