@@ -57,26 +57,28 @@ namespace DummyConfiguratorV2
             int index = -1;
             // The counter lives outside the delegate, so each match receives the next index in
             // document order.
-            return Regex.Replace(control, @"(?m)^RANDOM\s+\d+", delegate
+            return Regex.Replace(control, @"(?m)^RANDOM\s+\d+", delegate(Match m)
             {
                 index++;
-                // Indexes 0 to 8 become "RANDOM 5" and 9 to 12 become "RANDOM 3"; a fourteenth
-                // RANDOM line throws, which aborts the whole replacement.
+                // Lines 0 and 1 (rush and enter the palace) share the siege chance, 2 is the random
+                // return from the field, 3 the town walk and 4 hunting; later lines up to the
+                // thirteenth keep their value. A fourteenth RANDOM line throws, which aborts the
+                // whole replacement.
                 switch (index)
                 {
                     case 0:
-                    case 1:
-                    case 2: return "RANDOM 5";
-                    case 3:
-                    case 4:
-                    case 5: return "RANDOM 5";
+                    case 1: return "RANDOM " + numSiegeChance.Value;
+                    case 2: return "RANDOM " + numReturnChance.Value;
+                    case 3: return "RANDOM " + numTownWalkChance.Value;
+                    case 4: return "RANDOM " + numHuntChance.Value;
+                    case 5:
                     case 6:
                     case 7:
-                    case 8: return "RANDOM 5";
+                    case 8:
                     case 9:
-                    case 10: return "RANDOM 3";
+                    case 10:
                     case 11:
-                    case 12: return "RANDOM 3";
+                    case 12: return m.Value;
                     default: throw new InvalidOperationException("modify_process只应生成18个随机分支");
                 }
             });

@@ -314,7 +314,9 @@ namespace DummyConfiguratorV2
             numCount.Value = MatchInt(quest, @"(?m)^MOV\s+G479\s+(\d+)", SkillSlots);
             numInterval.Value = MatchInt(robot, @"SEC\s+(\d+)\s+@假人系统触发", 15);
             numStart.Value = MatchInt(login, @"(?m)^CHANGELEVEL\s*=\s*(\d+)", 1);
-            numMax.Value = MatchInt(control, @"(?m)^CHECKLEVELEX\s*<\s*(\d+)", 80);
+            // The maximum level is read from the experience timer block, where ApplySettings writes
+            // it; the control script's "CHECKLEVELEX <" line is zeroed by every apply.
+            numMax.Value = MatchInt(quest, @"(?ms)\[@OnTimer212\][\s\S]*?CHECKLEVELEX\s*<\s*(\d+)", 80);
             numMove.Value = MatchInt(setup, @"(?m)^DummyWarrorWalkTime\s*=\s*(\d+)", 500);
             numAttack.Value = MatchInt(setup, @"(?m)^DummyWarrorAttackTime\s*=\s*(\d+)", 100);
             numCast.Value = MatchInt(setup, @"(?m)^DummyWizardAttackTime\s*=\s*(\d+)", 300);
