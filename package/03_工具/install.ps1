@@ -26,7 +26,7 @@ function Read-Gbk([string]$path) { return [IO.File]::ReadAllText($path, $gbk).Re
 function Write-Gbk([string]$path, [string]$text) { [IO.File]::WriteAllText($path, $text.Replace("`r`n", "`n"), $gbk) }
 
 # Drops every earlier hook block, then puts $labelBlock right after the "{" of $label and
-# $tailBlock at the end of the file, each between the marker lines.
+# $tailBlock before the first label of the file, each between the marker lines.
 function Set-Hook([string]$path, [string]$tailBlock, [string]$label, [string]$labelBlock) {
     if (-not (Test-Path -LiteralPath $path -PathType Leaf)) { throw "缺少文件：$path" }
     $text = Read-Gbk $path
@@ -37,7 +37,12 @@ function Set-Hook([string]$path, [string]$tailBlock, [string]$label, [string]$la
         if ($open.Success) { $text = $text.Insert($open.Index + $open.Length, $hook) }
         else { $text = $text.TrimEnd() + "`n`n" + $label + "`n{`n" + $hook + "}`n" }
     }
-    $text = $text.TrimEnd() + "`n`n" + $begin + "`n" + $tailBlock.Trim() + "`n" + $end + "`n"
+    # The other block goes before the first label, so that no label of the server's own runs into
+    # the marker line and the delete job keeps every label it does not add.
+    $block = $begin + "`n" + $tailBlock.Trim() + "`n" + $end + "`n"
+    $first = [Regex]::Match($text, '(?m)^[ \t]*\[@')
+    if ($first.Success) { $text = $text.Insert($first.Index, $block + "`n") }
+    else { $text = $text.TrimEnd() + "`n`n" + $block }
     Write-Gbk $path $text
 }
 
