@@ -220,7 +220,7 @@ namespace DummyConfiguratorV2
             bool changed = false;
             // The login call is inserted only once, directly after the first "MOV D23 n" line;
             // without that line the call is not added.
-            if (login.IndexOf("假人行为.txt", StringComparison.OrdinalIgnoreCase) < 0)
+            if (login.IndexOf("@登录行为", StringComparison.OrdinalIgnoreCase) < 0)
             {
                 Match match = Regex.Match(login, "(?m)^MOV\\s+D23\\s+\\d+\\s*$");
                 if (match.Success)
@@ -316,8 +316,8 @@ namespace DummyConfiguratorV2
                 login = Regex.Replace(login, "(?s);----------------\\s*兜底[^\\r\\n]*\\r?\\n.*?(?=#IF\\r?\\nISDUMMY\\r?\\nNOT CHECKUSEITEM 0)", new MatchEvaluator(context.ReplaceFallbackEquipment));
                 login = Regex.Replace(login, "(?m)^MAPMOVE\\s+\\S+\\s+\\d+\\s+\\d+", "MAPMOVE " + homeMap + " " + homeX + " " + homeY);
                 login = login.Replace("New33", homeMap);
-                login = Regex.Replace(login, "(?m)^SetOnTimer\\s+210\\s+\\d+", "SetOnTimer " + numTimerAI.Value + " " + numAITimer.Value);
-                login = Regex.Replace(login, "(?m)^SetOnTimer\\s+211\\s+\\d+", "SetOnTimer " + numTimerClear.Value + " " + numClearTimer.Value);
+                login = Regex.Replace(login, "(?m)^SetOnTimer\\s+" + numTimerAI.Value + "\\s+\\d+", "SetOnTimer " + numTimerAI.Value + " " + numAITimer.Value);
+                login = Regex.Replace(login, "(?m)^SetOnTimer\\s+" + numTimerClear.Value + "\\s+\\d+", "SetOnTimer " + numTimerClear.Value + " " + numClearTimer.Value);
                 if (numExp.Value > 0)
                     login = EnsureLoginTimer(login, numTimerExp.Value, 1);
                 string timerLines = "SetOnTimer " + numTimerAI.Value + " " + numAITimer.Value
@@ -347,10 +347,10 @@ namespace DummyConfiguratorV2
                 // on level and rarely by chance.
                 control = Regex.Replace(control, "(?m)^CHECKLEVELEX\\s*<\\s*\\d+([\\s\\S]{0,100}?RANDOM\\s+)\\d+", "CHECKLEVELEX < 0${1}1000000");
                 control = Regex.Replace(control, "(?m)^MOV\\s+A92\\s+\\d+", "MOV A92 " + numMembers.Value);
-                control = Regex.Replace(control, "(?m)^SetOnTimer\\s+210\\s+\\d+", "SetOnTimer " + numTimerAI.Value + " " + numAITimer.Value);
+                control = Regex.Replace(control, "(?m)^SetOnTimer\\s+" + numTimerAI.Value + "\\s+\\d+", "SetOnTimer " + numTimerAI.Value + " " + numAITimer.Value);
                 control = Regex.Replace(control, "(?m)^(MAPMOVE\\s+)\\S+(\\s+<\\$STR\\(P1\\)>)", "${1}" + pkMap + "${2}");
                 control = Regex.Replace(control, "(?m)^MAPMOVE\\s+New33\\s+\\d+\\s+\\d+", "MAPMOVE " + homeMap + " " + homeX + " " + homeY);
-                control = Regex.Replace(control, "(?m)^SetOnTimer\\s+93\\s+\\d+", "SetOnTimer " + numTimerPK.Value + " " + numPKReturnTimer.Value);
+                control = Regex.Replace(control, "(?m)^SetOnTimer\\s+" + numTimerPK.Value + "\\s+\\d+", "SetOnTimer " + numTimerPK.Value + " " + numPKReturnTimer.Value);
                 control = ReplaceControlRandoms(control);
                 // The bare "New33" replace comes after the MAPMOVE pattern that needs it as a
                 // marker; the reverse order would leave that pattern nothing to match.

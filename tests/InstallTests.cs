@@ -18,7 +18,7 @@ namespace DummyConfigurator.Tests
             using (MainForm form = InstallTests.Defaults(Root))
             {
                 Set(form, "numCount", 25); Set(form, "numInterval", 12); Set(form, "numStart", 45); Set(form, "numMax", 90);
-                Set(form, "numHomeX", 100); Set(form, "numHomeY", 120); Set(form, "numTimerClear", 221); Set(form, "numAITimer", 6); Set(form, "numReturnTimer", 17);
+                Set(form, "numHomeX", 100); Set(form, "numHomeY", 120); Set(form, "numTimerClear", 221); Set(form, "numClearTimer", 16); Set(form, "numAITimer", 6); Set(form, "numReturnTimer", 17);
                 Set(form, "numPKReturnTimer", 70); Set(form, "numClearBagLimit", 18); Set(form, "numClearItemCount", 50);
                 Set(form, "numSiegeChance", 7); Set(form, "numReturnChance", 40); Set(form, "numTownWalkChance", 12); Set(form, "numHuntChance", 9);
                 Set(form, "numGuildChance", 4); Set(form, "numJoinChance", 5); Set(form, "numPKChance", 6);
@@ -92,7 +92,7 @@ namespace DummyConfigurator.Tests
             Assert.Contains("#AutoRun NPC SEC 12 @假人系统触发", Ui.Read(root, Hooked[2]));
 
             string login = Ui.Read(root, Dummy + "假人登录.txt");
-            foreach (string part in new[] { "CHANGELEVEL = 45", "Level=45 12", "SetOnTimer 210 6", "SetOnTimer 221 15", "MAPMOVE lttx 100 120",
+            foreach (string part in new[] { "CHANGELEVEL = 45", "Level=45 12", "SetOnTimer 210 6", "SetOnTimer 221 16", "MAPMOVE lttx 100 120",
                 "#CALL [\\烽火假人\\假人职业.txt] @选择职业", "MOV D23 3\n#CALL [\\烽火假人\\假人行为.txt] @登录行为" })
                 Assert.Contains(part, login);
 
@@ -172,7 +172,11 @@ namespace DummyConfigurator.Tests
             using (MainForm form = Defaults(own))
             {
                 Install(form);
+                Ui.Num(form, "numTimerAI").Value = 220; Ui.Num(form, "numAITimer").Value = 7;
+                Ui.Num(form, "numTimerPK").Value = 94; Ui.Num(form, "numPKReturnTimer").Value = 65;
                 Apply(form, true);
+                Assert.Contains("SetOnTimer 220 7", Ui.Read(own, Dummy + "假人登录.txt"));
+                Assert.Contains("SetOnTimer 94 65", Ui.Read(own, Dummy + "假人控制.txt"));
                 string backup = Ui.Get<string>(form, "lastBackup");
                 string saved = File.ReadAllText(Path.Combine(backup, "Envir", "MapQuest_Def", "QManage.txt"), Ui.Gbk);
                 Assert.Contains("MAPMOVE New33 330 331", saved);
@@ -203,6 +207,8 @@ namespace DummyConfigurator.Tests
                     Ui.Set(form, "extensionChances", dialog.Chances);
                 }
                 Install(form);
+                // A login script without the control call gets the start block on apply.
+                Ui.Write(own, Dummy + "假人登录.txt", Ui.Read(own, Dummy + "假人登录.txt").Replace("#CALL [\\烽火假人\\假人控制.txt] @一号控制-A\n", ""));
                 Apply(form, false);
             }
             string behaviour = Ui.Read(own, Dummy + "假人行为.txt").Replace("\r\n", "\n");
@@ -211,7 +217,9 @@ namespace DummyConfigurator.Tests
             string copied = Ui.Read(own, @"Mir200\Envir\QuestDiary\烽火假人外部_狂暴之力.txt");
             Assert.Contains("TAKE 金币 10000", copied);
             Assert.DoesNotContain("MESSAGEBOX", copied);
-            Assert.Contains("#CALL [\\烽火假人\\假人行为.txt] @登录行为", Ui.Read(own, Dummy + "假人登录.txt"));
+            string login = Ui.Read(own, Dummy + "假人登录.txt");
+            Assert.Contains("#CALL [\\烽火假人\\假人行为.txt] @登录行为", login);
+            Assert.Contains("#CALL [\\烽火假人\\假人控制.txt] @一号控制-A", login);
         }
 
         [Fact]
