@@ -189,7 +189,7 @@ namespace DummyConfiguratorV2
         {
             if (!Regex.IsMatch(q, @"(?m)^\[@OnTimer" + timerId + @"\]")) return q;
             return Regex.Replace(q,
-                @"(?ms)(\[@OnTimer" + timerId + @"\][\s\S]*?CHANGEEXP \+ )\d+",
+                @"(?ms)(\[@OnTimer" + timerId + @"\](?:(?!^\[@).)*?CHANGEEXP \+ )\d+",
                 "${1}" + exp);
         }
 
