@@ -280,9 +280,8 @@ namespace DummyConfiguratorV2
             }
             catch { }
             if (txtLog == null) return;
-            // Calls from other threads are re-posted to the UI thread with the original message,
-            // which builds a new timestamp there.
-            if (txtLog.InvokeRequired) { txtLog.BeginInvoke(new Action<string>(Log), new object[] { message }); return; }
+            // Calls from other threads post the same line to the UI thread; the file already has it.
+            if (txtLog.InvokeRequired) { txtLog.BeginInvoke(new Action<string>(txtLog.AppendText), new object[] { line }); return; }
             txtLog.AppendText(line);
         }
 
