@@ -322,10 +322,13 @@ namespace DummyConfiguratorV2
             // Lazy match takes the first SETAUTOGETEXP after the [@OnTimer212] label, not one in a
             // later section.
             numExp.Value = MatchInt(quest, @"(?ms)\[@OnTimer212\][\s\S]*?SETAUTOGETEXP 1 (\d+) 0", 0);
-            numAITimer.Value = MatchInt(login, @"(?m)^SetOnTimer\s+210\s+(\d+)", 5);
-            numClearTimer.Value = MatchInt(login, @"(?m)^SetOnTimer\s+211\s+(\d+)", 15);
-            numReturnTimer.Value = MatchInt(map, @"(?m)^SetOnTimer\s+91\s+(\d+)", 15);
-            numPKReturnTimer.Value = MatchInt(control, @"(?m)^SetOnTimer\s+93\s+(\d+)", 60);
+            int aiTimerId, clearTimerId, pkTimerId, returnTimerId, expTimerId;
+            // Intervals are read under the timer ids that QManage uses now.
+            GetQManageTimerIds(quest, out aiTimerId, out clearTimerId, out pkTimerId, out returnTimerId, out expTimerId);
+            numAITimer.Value = MatchInt(login, @"(?m)^SetOnTimer\s+" + aiTimerId + @"\s+(\d+)", 5);
+            numClearTimer.Value = MatchInt(login, @"(?m)^SetOnTimer\s+" + clearTimerId + @"\s+(\d+)", 15);
+            numReturnTimer.Value = MatchInt(map, @"(?m)^SetOnTimer\s+" + returnTimerId + @"\s+(\d+)", 15);
+            numPKReturnTimer.Value = MatchInt(control, @"(?m)^SetOnTimer\s+" + pkTimerId + @"\s+(\d+)", 60);
             numHuntChance.Value = ReadNthRandom(control, 4, 8);
             numSiegeChance.Value = ReadNthRandom(control, 0, 3);
             numReturnChance.Value = ReadNthRandom(control, 2, 60);

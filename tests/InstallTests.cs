@@ -118,11 +118,11 @@ namespace DummyConfigurator.Tests
             using (MainForm form = Ui.Form(root))
             {
                 Ui.Call(form, "LoadFromTarget");
-                var values = new[] { "numCount", "numInterval", "numStart", "numMax", "numHomeX", "numHomeY", "numAITimer", "numReturnTimer", "numPKReturnTimer",
+                var values = new[] { "numCount", "numInterval", "numStart", "numMax", "numHomeX", "numHomeY", "numAITimer", "numClearTimer", "numReturnTimer", "numPKReturnTimer",
                     "numSiegeChance", "numReturnChance", "numTownWalkChance", "numHuntChance", "numGuildLevel", "numGuildChance",
                     "numJoinLevel", "numJoinChance", "numPKLevel", "numPKChance", "numClearBagLimit", "numClearItemCount" }
                     .Select(f => Ui.Num(form, f).Value);
-                Assert.Equal(new[] { 25, 12, 45, 90, 100, 120, 6, 17, 70, 7, 40, 12, 9, 50, 4, 22, 5, 30, 6, 18, 50 }, values);
+                Assert.Equal(new[] { 25, 12, 45, 90, 100, 120, 6, 16, 17, 70, 7, 40, 12, 9, 50, 4, 22, 5, 30, 6, 18, 50 }, values);
                 Assert.Equal("lttx", Ui.Get<TextBox>(form, "txtHomeMap").Text);
                 Assert.Equal("tdm", Ui.Get<TextBox>(form, "txtPKMap").Text);
                 Assert.Equal(1, Ui.Get<ComboBox>(form, "cmbPickup").SelectedIndex);
