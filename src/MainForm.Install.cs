@@ -309,8 +309,7 @@ namespace DummyConfiguratorV2
             string setup = ReadAll(SetupFile);
             string map = ReadAll(MapFile);
 
-            // The default falls back to SkillSlots when the script has no such line.
-            numCount.Value = MatchInt(quest, @"(?m)^MOV\s+G479\s+(\d+)", SkillSlots);
+            numCount.Value = MatchInt(quest, @"(?m)^MOV\s+G479\s+(\d+)", 20);
             numInterval.Value = MatchInt(robot, @"SEC\s+(\d+)\s+@假人系统触发", 15);
             numStart.Value = MatchInt(login, @"(?m)^CHANGELEVEL\s*=\s*(\d+)", 1);
             // The maximum level is read from the experience timer block, where ApplySettings writes
@@ -337,7 +336,7 @@ namespace DummyConfiguratorV2
             if (File.Exists(clearPath))
             {
                 string clear = ReadAll(clearPath);
-                numClearBagLimit.Value = MatchInt(clear, @"(?m)^NOT CHECKBAGSIZE\s+(\d+)", SkillSlots);
+                numClearBagLimit.Value = MatchInt(clear, @"(?m)^NOT CHECKBAGSIZE\s+(\d+)", 20);
                 Match clearItem = Regex.Match(clear, @"(?m)^TakeBagItem\s+(.+?)\s+(\d+)\s+0 0 0 0 N1 0$");
                 if (clearItem.Success)
                 {
@@ -383,7 +382,7 @@ namespace DummyConfiguratorV2
             chkSiege.Checked = MatchInt(quest, @"(?m)^MOV\s+G471\s+(\d+)", 1) == 1;
             txtG471.Text = MatchInt(quest, @"(?m)^MOV\s+G471\s+(\d+)", 1).ToString();
             txtG478.Text = MatchInt(quest, @"(?m)^MOV\s+G478\s+(\d+)", 0).ToString();
-            txtG479.Text = MatchInt(quest, @"(?m)^MOV\s+G479\s+(\d+)", SkillSlots).ToString();
+            txtG479.Text = MatchInt(quest, @"(?m)^MOV\s+G479\s+(\d+)", 20).ToString();
             txtG391Min.Text = MatchInt(quest, @"(?m)^MOVR\s+G391\s+(\d+)\s+\d+", 2).ToString();
             txtG391Max.Text = MatchInt(quest, @"(?m)^MOVR\s+G391\s+\d+\s+(\d+)", 3).ToString();
             txtG417.Text = MatchInt(quest, @"(?m)^MOV\s+G417\s+(\d+)", 0).ToString();

@@ -147,7 +147,7 @@ namespace DummyConfiguratorV2
             AddRow(table, "PK 结束回城间隔（秒，建议 45-90）", numPKReturnTimer);
             numClearTimer = MakeNum("15");
             AddRow(table, "清包间隔（秒，建议 10-20）", numClearTimer);
-            numClearBagLimit = MakeNum(SkillSlots.ToString());
+            numClearBagLimit = MakeNum("20");
             AddRow(table, "背包空格低于多少开始清包（建议 15-25）", numClearBagLimit);
             numClearItemCount = MakeNum("99");
             AddRow(table, "清包一次清理数量", numClearItemCount);
@@ -250,7 +250,7 @@ namespace DummyConfiguratorV2
             txtG478.ReadOnly = true;
             AddRow(table, "G478 已登录计数（服务器累加）", txtG478);
             // Starts equal to the default bot count; LoadDefaults resets it to the same value.
-            txtG479 = MakeText(SkillSlots.ToString());
+            txtG479 = MakeText("20");
             txtG479.ReadOnly = true;
             AddRow(table, "G479 总登录数（自动等于假人数量）", txtG479);
             txtG391Min = MakeText("2");
@@ -487,9 +487,9 @@ namespace DummyConfiguratorV2
             // not exist; every other control here is used without a check.
             if (cmbEngine != null) cmbEngine.SelectedIndex = 4;
 
-            // numCount, numClearBagLimit and numJoinLevel all reset to SkillSlots, and txtG479
-            // shows the same value, so the shown login total agrees with the bot count default.
-            numCount.Value = SkillSlots;
+            // txtG479 is reset to the same 20 as numCount, so the shown login total agrees with
+            // the bot count default.
+            numCount.Value = 20;
             numInterval.Value = 15;
             numStart.Value = 40;
             numMax.Value = 80;
@@ -527,12 +527,12 @@ namespace DummyConfiguratorV2
             numReturnTimer.Value = 15;
             numPKReturnTimer.Value = 60;
             numClearTimer.Value = 15;
-            numClearBagLimit.Value = SkillSlots;
+            numClearBagLimit.Value = 20;
             numClearItemCount.Value = 99;
             // Must match the initial text of txtClearItems in BuildControlGroup.
             txtClearItems.Text = "木剑|青铜剑|铁剑|短剑|布衣(男)|布衣(女)|轻型盔甲(男)|轻型盔甲(女)|中型盔甲(男)|中型盔甲(女)|古铜戒指|铁手镯|小手镯|金项链|传统项链|青铜头盔|魔法头盔|道士头盔|布鞋|鹿皮靴|兽皮腰带|铁腰带";
 
-            numJoinLevel.Value = SkillSlots;
+            numJoinLevel.Value = 20;
             numGuildMin.Value = 2;
             numGuildMax.Value = 3;
             numMembers.Value = 8;
@@ -544,7 +544,7 @@ namespace DummyConfiguratorV2
             numUpgrade.Value = 0;
             txtG471.Text = "1";
             txtG478.Text = "0";
-            txtG479.Text = SkillSlots.ToString();
+            txtG479.Text = "20";
             txtG391Min.Text = "2";
             txtG391Max.Text = "3";
             txtG417.Text = "0";
