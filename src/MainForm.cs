@@ -1,10 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
-using System.Reflection;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace DummyConfiguratorV2
