@@ -299,7 +299,7 @@ namespace DummyConfiguratorV2
             bool scriptPickAvail = EngineSupportsScriptPickup;
             bool autoPick = scriptPickAvail && (mode == 0 || mode == 2);
             bool walkPick = scriptPickAvail && (mode == 1 || mode == 2);
-            var s = new System.Text.StringBuilder();
+            var s = new StringBuilder();
             s.AppendLine("; 由配置器生成：假人拾取方式（配置器“拾取方式”可切换）");
             s.AppendLine("; 0=自动拾取到背包 1=走到物品上捡取 2=两种都要 3=不拾取");
             s.AppendLine(autoPick ? "; 自动拾取：开启" : "; 自动拾取：关闭");
@@ -508,20 +508,20 @@ namespace DummyConfiguratorV2
 
         void RefreshControlHeader()
         {
-            string folder = System.IO.Path.GetFileName(DummyDir);
+            string folder = Path.GetFileName(DummyDir);
             string levelCall = "#CALL [\\" + folder + "\\假人技能.txt] @按等级学技能";
-            string ge = System.IO.Path.Combine(DummyDir, "假人等级装备.txt");
-            string xw = System.IO.Path.Combine(DummyDir, "假人行为.txt");
+            string levelEquipFile = Path.Combine(DummyDir, "假人等级装备.txt");
+            string behaviorFile = Path.Combine(DummyDir, "假人行为.txt");
             string extraCall = "";
-            if (System.IO.File.Exists(ge))
+            if (File.Exists(levelEquipFile))
                 extraCall += "#CALL [\\" + folder + "\\假人等级装备.txt] @假人等级装备\r\n";
-            if (System.IO.File.Exists(xw))
+            if (File.Exists(behaviorFile))
                 extraCall += "#CALL [\\" + folder + "\\假人行为.txt] @定时行为\r\n";
             // 假人行为.txt supplies two labels, so both calls depend on the same file check.
-            if (System.IO.File.Exists(xw))
+            if (File.Exists(behaviorFile))
                 extraCall += "#CALL [\\" + folder + "\\假人行为.txt] @假人升级\r\n";
-            string pickupFile = System.IO.Path.Combine(DummyDir, "假人拾取.txt");
-            if (System.IO.File.Exists(pickupFile))
+            string pickupFile = Path.Combine(DummyDir, "假人拾取.txt");
+            if (File.Exists(pickupFile))
                 extraCall += "#CALL [\\" + folder + "\\假人拾取.txt] @走路拾取\r\n";
             string control = ReadAll(ControlFile);
             // The trailing newline is trimmed because RepairControlHeader adds "\r\n" after
@@ -564,7 +564,7 @@ namespace DummyConfiguratorV2
             {
                 // The old @学习技能 body, up to the next label, becomes a single call. If no later
                 // label follows, nothing is replaced.
-                login = System.Text.RegularExpressions.Regex.Replace(
+                login = Regex.Replace(
                     login,
                     @"(?s)\[@学习技能\].*?(?=\r?\n\[@)",
                     "[@学习技能]\r\n{\r\n#IF\r\nISDUMMY\r\n#ACT\r\n" + learnCall + "\r\nBREAK\r\n}\r\n\r\n");
