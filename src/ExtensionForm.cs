@@ -9,9 +9,9 @@ namespace DummyConfiguratorV2
         /// Three parallel arrays, indexed by row. Names must not hold more than ten entries, or the
         /// row loop writes past these arrays.
         /// </summary>
-        private readonly TextBox[] boxes = new TextBox[10];
-        private readonly TextBox[] intervals = new TextBox[10];
-        private readonly TextBox[] chances = new TextBox[10];
+        private readonly TextBox[] callBoxes = new TextBox[10];
+        private readonly TextBox[] intervalBoxes = new TextBox[10];
+        private readonly TextBox[] chanceBoxes = new TextBox[10];
         public string[] Result = new string[10];
         public int[] Intervals = new int[10];
         public int[] Chances = new int[10];
@@ -52,16 +52,16 @@ namespace DummyConfiguratorV2
             header.Location = new Point(130, 118);
             header.AutoSize = true;
             Controls.Add(header);
-            var headerIv = new Label();
-            headerIv.Text = "间隔(秒)";
-            headerIv.Location = new Point(720, 118);
-            headerIv.AutoSize = true;
-            Controls.Add(headerIv);
-            var headerCh = new Label();
-            headerCh.Text = "几率 1/N";
-            headerCh.Location = new Point(845, 118);
-            headerCh.AutoSize = true;
-            Controls.Add(headerCh);
+            var headerInterval = new Label();
+            headerInterval.Text = "间隔(秒)";
+            headerInterval.Location = new Point(720, 118);
+            headerInterval.AutoSize = true;
+            Controls.Add(headerInterval);
+            var headerChance = new Label();
+            headerChance.Text = "几率 1/N";
+            headerChance.Location = new Point(845, 118);
+            headerChance.AutoSize = true;
+            Controls.Add(headerChance);
 
             for (int i = 0; i < Names.Length; i++)
             {
@@ -73,32 +73,32 @@ namespace DummyConfiguratorV2
                 label.Location = new Point(20, 144 + i * 46);
                 Controls.Add(label);
 
-                var b = new TextBox();
-                b.Location = new Point(130, 140 + i * 46);
-                b.Size = new Size(565, 26);
+                var callBox = new TextBox();
+                callBox.Location = new Point(130, 140 + i * 46);
+                callBox.Size = new Size(565, 26);
                 // Null, short or null-element initial arrays leave the remaining rows blank
                 // instead of throwing.
-                b.Text = initial != null && i < initial.Length ? (initial[i] ?? "") : "";
-                Controls.Add(b);
-                boxes[i] = b;
+                callBox.Text = initial != null && i < initial.Length ? (initial[i] ?? "") : "";
+                Controls.Add(callBox);
+                callBoxes[i] = callBox;
 
-                var iv = new TextBox();
-                iv.Location = new Point(720, 140 + i * 46);
-                iv.Size = new Size(90, 26);
+                var intervalBox = new TextBox();
+                intervalBox.Location = new Point(720, 140 + i * 46);
+                intervalBox.Size = new Size(90, 26);
                 // Non-positive stored values show as blank, the same meaning as 0, so opening and
                 // saving again keeps 0.
-                iv.Text = (initialIntervals != null && i < initialIntervals.Length && initialIntervals[i] > 0)
+                intervalBox.Text = (initialIntervals != null && i < initialIntervals.Length && initialIntervals[i] > 0)
                     ? initialIntervals[i].ToString() : "";
-                Controls.Add(iv);
-                intervals[i] = iv;
+                Controls.Add(intervalBox);
+                intervalBoxes[i] = intervalBox;
 
-                var ch = new TextBox();
-                ch.Location = new Point(845, 140 + i * 46);
-                ch.Size = new Size(90, 26);
-                ch.Text = (initialChances != null && i < initialChances.Length && initialChances[i] > 0)
+                var chanceBox = new TextBox();
+                chanceBox.Location = new Point(845, 140 + i * 46);
+                chanceBox.Size = new Size(90, 26);
+                chanceBox.Text = (initialChances != null && i < initialChances.Length && initialChances[i] > 0)
                     ? initialChances[i].ToString() : "";
-                Controls.Add(ch);
-                chances[i] = ch;
+                Controls.Add(chanceBox);
+                chanceBoxes[i] = chanceBox;
             }
 
             var ok = new Button();
@@ -107,20 +107,20 @@ namespace DummyConfiguratorV2
             ok.Size = new Size(100, 32);
             ok.Click += delegate
             {
-                for (int i = 0; i < boxes.Length; i++)
+                for (int i = 0; i < callBoxes.Length; i++)
                 {
                     // The public arrays change only on Save. After Cancel they keep their prior
                     // contents, which start as null strings and zeros.
-                    Result[i] = boxes[i].Text.Trim();
+                    Result[i] = callBoxes[i].Text.Trim();
                     int v;
                     // An interval of 0 means run once at login. "30" stores 30 seconds, while
                     // blank, zero, negative or non-numeric input collapses to 0.
-                    Intervals[i] = int.TryParse(intervals[i].Text.Trim(), out v) && v > 0 ? v : 0;
+                    Intervals[i] = int.TryParse(intervalBoxes[i].Text.Trim(), out v) && v > 0 ? v : 0;
                     int c;
                     // Chance stores N of 1/N, e.g. "10" stores 10 for one run in ten. "1", "0",
                     // negatives and non-numbers all store 0, which means always run, so "1" and
                     // blank behave the same.
-                    Chances[i] = int.TryParse(chances[i].Text.Trim(), out c) && c > 1 ? c : 0;
+                    Chances[i] = int.TryParse(chanceBoxes[i].Text.Trim(), out c) && c > 1 ? c : 0;
                 }
                 DialogResult = DialogResult.OK;
                 Close();

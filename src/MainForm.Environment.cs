@@ -226,7 +226,7 @@ namespace DummyConfiguratorV2 {
 
             // This is captured before the directory is created, so the message can tell an
             // existing install apart from one that is not yet installed.
-            bool written = Directory.Exists(DummyDir) && File.Exists(ControlFile);
+            bool installed = Directory.Exists(DummyDir) && File.Exists(ControlFile);
             if (!Directory.Exists(DummyDir)) Directory.CreateDirectory(DummyDir);
             string outPath = Path.Combine(DummyDir, "假人等级装备.txt");
             WriteAll(outPath, sb.ToString());
@@ -234,7 +234,7 @@ namespace DummyConfiguratorV2 {
             if (File.Exists(ControlFile)) RefreshControlHeader();
 
             string msg = "检测完成，已生成 " + count + " 条规则。" +
-                         (written ? "安装/应用后生效。" : "安装/应用假人后自动生效。");
+                         (installed ? "安装/应用后生效。" : "安装/应用假人后自动生效。");
             Log(msg);
             if (show) MessageBox.Show(this, msg, Text, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }

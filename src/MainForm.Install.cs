@@ -17,8 +17,8 @@ namespace DummyConfiguratorV2
 
         private bool RunInstallScript()
         {
-            string apply = packageRoot;
-            string script = Path.Combine(apply, "03_工具", "install.ps1");
+            string payloadDir = packageRoot;
+            string script = Path.Combine(payloadDir, "03_工具", "install.ps1");
             bool needCleanup = false;
 
             // EXE 是单文件发布，payload 资源里有完整工具包，释放到临时目录调用
@@ -26,7 +26,7 @@ namespace DummyConfiguratorV2
             {
                 // Falls back to the embedded zip only when no script sits next to the package; the
                 // path is recomputed against the extracted folder.
-                try { apply = ExtractEmbeddedPayload(); needCleanup = true; script = Path.Combine(apply, "03_工具", "install.ps1"); }
+                try { payloadDir = ExtractEmbeddedPayload(); needCleanup = true; script = Path.Combine(payloadDir, "03_工具", "install.ps1"); }
                 catch (Exception ex) { Log("释放内嵌安装包失败：" + ex.Message); MessageBox.Show(this, "安装包损坏，无法释放安装文件：\r\n" + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); return false; }
             }
             // Checked again because an extracted archive may still lack the script.
@@ -55,7 +55,7 @@ namespace DummyConfiguratorV2
                 // relying on PATH, so the same host is found whatever the environment holds.
                 psi.FileName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "System32", "WindowsPowerShell", "v1.0", "powershell.exe");
                 psi.Arguments = args;
-                psi.WorkingDirectory = apply;
+                psi.WorkingDirectory = payloadDir;
                 psi.UseShellExecute = false;
                 psi.RedirectStandardOutput = true;
                 psi.RedirectStandardError = true;
@@ -83,7 +83,7 @@ namespace DummyConfiguratorV2
                 }
             }
             catch (Exception ex) { Log("执行安装脚本异常：" + ex.Message); return false; }
-            finally { if (needCleanup) { try { Directory.Delete(apply, true); } catch { } } }
+            finally { if (needCleanup) { try { Directory.Delete(payloadDir, true); } catch { } } }
         }
 
         private static string ExtractEmbeddedPayload()
@@ -420,12 +420,12 @@ namespace DummyConfiguratorV2
             var rules = new List<MapRule>();
             foreach (Match m in mapMatches)
             {
-                int lvv;
-                if (!int.TryParse(m.Groups[1].Value, out lvv)) continue;
+                int level;
+                if (!int.TryParse(m.Groups[1].Value, out level)) continue;
                 int x; int.TryParse(m.Groups[3].Value, out x);
                 int y; int.TryParse(m.Groups[4].Value, out y);
                 // Level is stored as N+1, matching the "greater than" convention used above.
-                rules.Add(new MapRule("", lvv + 1, m.Groups[2].Value, x, y));
+                rules.Add(new MapRule("", level + 1, m.Groups[2].Value, x, y));
             }
             rules = rules.OrderBy(r => r.Level).ToList();
             // At most ten rules fit the form; extra ones, ordered by level, are dropped.
@@ -440,17 +440,17 @@ namespace DummyConfiguratorV2
 
         private void SetEquip(int slot, string item)
         {
-            int k = Array.IndexOf(EquipSlots, slot);
-            if (k < 0) return;
+            int index = Array.IndexOf(EquipSlots, slot);
+            if (index < 0) return;
             // For slot 0 a female item name is switched to its male form; a null item becomes an
             // empty string.
-            string defaultItem = slot == 0 ? (item ?? "").Replace("(女)", "(男)") : item ?? "";
-            for (int e = 0; e < 3; e++)
+            string shownItem = slot == 0 ? (item ?? "").Replace("(女)", "(男)") : item ?? "";
+            for (int job = 0; job < 3; job++)
             {
-                TextBox[] arr = EquipFields(e);
+                TextBox[] fields = EquipFields(job);
                 // Each of the three equip sets receives the same item, skipping a set whose array
                 // is null or too short.
-                if (arr != null && k < arr.Length) arr[k].Text = defaultItem;
+                if (fields != null && index < fields.Length) fields[index].Text = shownItem;
             }
         }
 

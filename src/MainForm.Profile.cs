@@ -119,12 +119,12 @@ namespace DummyConfiguratorV2
             AppendProfile(sb, "JobTaoist", chkJobTaoist.Checked ? "1" : "0");
             // Saved as CustomSkill{job}_{slot} and CustomSkillLevel{job}_{slot}. For example, job
             // 1 slot 0 gives CustomSkill1_0.
-            for (int cj = 0; cj < customSkills.Length; cj++)
+            for (int job = 0; job < customSkills.Length; job++)
             {
-                for (int ck = 0; ck < customSkills[cj].Length; ck++)
+                for (int slot = 0; slot < customSkills[job].Length; slot++)
                 {
-                    AppendProfile(sb, "CustomSkill" + cj + "_" + ck, customSkills[cj][ck].Text);
-                    AppendProfile(sb, "CustomSkillLevel" + cj + "_" + ck, customSkillLevels[cj][ck].Value);
+                    AppendProfile(sb, "CustomSkill" + job + "_" + slot, customSkills[job][slot].Text);
+                    AppendProfile(sb, "CustomSkillLevel" + job + "_" + slot, customSkillLevels[job][slot].Value);
                 }
             }
             AppendProfile(sb, "PickupMode", PickupModeValue);
@@ -277,35 +277,35 @@ namespace DummyConfiguratorV2
                     ApplyCheck(d, "JobWarrior", chkJobWarrior);
                     ApplyCheck(d, "JobWizard", chkJobWizard);
                     ApplyCheck(d, "JobTaoist", chkJobTaoist);
-                    for (int cj = 0; cj < customSkills.Length; cj++)
+                    for (int job = 0; job < customSkills.Length; job++)
                     {
-                        for (int ck = 0; ck < customSkills[cj].Length; ck++)
+                        for (int slot = 0; slot < customSkills[job].Length; slot++)
                         {
-                            ApplyText(d, "CustomSkill" + cj + "_" + ck, customSkills[cj][ck]);
-                            ApplyInt(d, "CustomSkillLevel" + cj + "_" + ck, customSkillLevels[cj][ck]);
+                            ApplyText(d, "CustomSkill" + job + "_" + slot, customSkills[job][slot]);
+                            ApplyInt(d, "CustomSkillLevel" + job + "_" + slot, customSkillLevels[job][slot]);
                         }
                     }
-                    string rdPick;
-                    int ridPick;
+                    string pickupText;
+                    int pickupMode;
                     // Only 0..3 is applied, as a SelectedIndex. Any other value, or a missing key,
                     // leaves the selection LoadDefaults made.
-                    if (d.TryGetValue("PickupMode", out rdPick) && int.TryParse(rdPick, out ridPick)
-                        && ridPick >= 0 && ridPick <= 3 && cmbPickup != null)
-                        cmbPickup.SelectedIndex = ridPick;
+                    if (d.TryGetValue("PickupMode", out pickupText) && int.TryParse(pickupText, out pickupMode)
+                        && pickupMode >= 0 && pickupMode <= 3 && cmbPickup != null)
+                        cmbPickup.SelectedIndex = pickupMode;
                     ApplyInt(d, "LiveCount", numLiveCount);
                     // The loop length comes from extensionCalls, so extensionIntervals and
                     // extensionChances must be at least as long.
                     for (int ex = 0; ex < extensionCalls.Length; ex++)
                     {
-                        string k1 = "Ext" + ex;
-                        if (d.ContainsKey(k1)) extensionCalls[ex] = d[k1];
-                        string k2 = "ExtInterval" + ex; int tmp;
+                        string callKey = "Ext" + ex;
+                        if (d.ContainsKey(callKey)) extensionCalls[ex] = d[callKey];
+                        string intervalKey = "ExtInterval" + ex; int tmp;
                         // A missing or non-numeric ExtInterval/ExtChance becomes 0 rather than
                         // keeping the previous value. An Ext call only changes when its key is
                         // present.
-                        extensionIntervals[ex] = d.ContainsKey(k2) && int.TryParse(d[k2], out tmp) ? tmp : 0;
-                        string k3 = "ExtChance" + ex;
-                        extensionChances[ex] = d.ContainsKey(k3) && int.TryParse(d[k3], out tmp) ? tmp : 0;
+                        extensionIntervals[ex] = d.ContainsKey(intervalKey) && int.TryParse(d[intervalKey], out tmp) ? tmp : 0;
+                        string chanceKey = "ExtChance" + ex;
+                        extensionChances[ex] = d.ContainsKey(chanceKey) && int.TryParse(d[chanceKey], out tmp) ? tmp : 0;
                     }
 
                     Log("设置已读取：" + dlg.FileName);

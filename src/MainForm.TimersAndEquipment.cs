@@ -98,13 +98,13 @@ namespace DummyConfiguratorV2
         private Dictionary<int, string> GetEquipment(int job)
         {
             // Any job other than 0 or 1 falls through to the Taoist fields.
-            TextBox[] c = job == 1 ? equipWizard : (job == 0 ? WarriorFields() : equipTaoist);
+            TextBox[] fields = job == 1 ? equipWizard : (job == 0 ? WarriorFields() : equipTaoist);
             Dictionary<int, string> result = new Dictionary<int, string>();
             // Stops at the shorter of EquipSlots and the field array, so extra entries on either
             // side are ignored.
-            for (int i = 0; i < EquipSlots.Length && i < c.Length; i++)
+            for (int i = 0; i < EquipSlots.Length && i < fields.Length; i++)
             {
-                string value = (c[i].Text ?? "").Trim();
+                string value = (fields[i].Text ?? "").Trim();
                 // Slot 0 is the garment slot, and its item is always written as the (男) variant.
                 if (EquipSlots[i] == 0) value = value.Replace("(女)", "(男)");
                 result[EquipSlots[i]] = value;
@@ -442,11 +442,11 @@ namespace DummyConfiguratorV2
                         {
                             string item = give.Groups[1].Value.Trim();
                             if (item.Contains("$") || item.Contains("<") || item.Contains(">")) continue;
-                            int slot = GuessEquipSlot(item); int current = Array.IndexOf(EquipSlots, slot); if (current < 0) continue;
+                            int slot = GuessEquipSlot(item); int index = Array.IndexOf(EquipSlots, slot); if (index < 0) continue;
                             // A GIVE line only fills a slot that is still empty, so it never
                             // displaces an explicit equip line or an earlier item.
-                            if (allJobs) { for (int c = 0; c < 3; c++) if (string.IsNullOrEmpty(found[c][current])) found[c][current] = item; }
-                            else if (string.IsNullOrEmpty(found[job][current])) found[job][current] = item;
+                            if (allJobs) { for (int c = 0; c < 3; c++) if (string.IsNullOrEmpty(found[c][index])) found[c][index] = item; }
+                            else if (string.IsNullOrEmpty(found[job][index])) found[job][index] = item;
                         }
                     }
                 }
