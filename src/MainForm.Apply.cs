@@ -10,7 +10,7 @@ namespace DummyConfiguratorV2
 {
     public sealed partial class MainForm : Form
     {
-        private sealed partial class SettingsContext
+        private sealed class SettingsContext
         {
             public MainForm Owner;
             public int guildLevel;
@@ -213,9 +213,8 @@ namespace DummyConfiguratorV2
             }
             WriteAll(behaviorFile, sb.ToString());
             RefreshControlHeader();
-            string folder = Path.GetFileName(DummyDir);
-            string loginCall = "#CALL [\\" + folder + "\\假人行为.txt] @登录行为";
-            string levelCall = "#CALL [\\" + folder + "\\假人行为.txt] @假人升级";
+            string loginCall = "#CALL [\\" + dirName + "\\假人行为.txt] @登录行为";
+            string levelCall = "#CALL [\\" + dirName + "\\假人行为.txt] @假人升级";
             string login = ReadAll(LoginFile);
             bool changed = false;
             // The login call is inserted only once, directly after the first "MOV D23 n" line;
@@ -313,7 +312,7 @@ namespace DummyConfiguratorV2
                 });
                 // Replaces the fallback equipment section up to, but not including, the "NOT
                 // CHECKUSEITEM 0" check, which the lookahead leaves in place.
-                login = Regex.Replace(login, "(?s);----------------\\s*兜底[^\\r\\n]*\\r?\\n.*?(?=#IF\\r?\\nISDUMMY\\r?\\nNOT CHECKUSEITEM 0)", new MatchEvaluator(context.ReplaceFallbackEquipment));
+                login = Regex.Replace(login, "(?s);----------------\\s*兜底[^\\r\\n]*\\r?\\n.*?(?=#IF\\r?\\nISDUMMY\\r?\\nNOT CHECKUSEITEM 0)", context.ReplaceFallbackEquipment);
                 login = Regex.Replace(login, "(?m)^MAPMOVE\\s+\\S+\\s+\\d+\\s+\\d+", "MAPMOVE " + homeMap + " " + homeX + " " + homeY);
                 login = login.Replace("New33", homeMap);
                 login = Regex.Replace(login, "(?m)^SetOnTimer\\s+" + numTimerAI.Value + "\\s+\\d+", "SetOnTimer " + numTimerAI.Value + " " + numAITimer.Value);
@@ -342,7 +341,7 @@ namespace DummyConfiguratorV2
                 // ReplaceLevelRandom counts matches through levelIndex, so it must restart at -1
                 // before each pass.
                 context.levelIndex = -1;
-                control = Regex.Replace(control, "(?m)^CHECKLEVELEX\\s*>\\s*\\d+([\\s\\S]{0,250}?RANDOM\\s+)\\d+", new MatchEvaluator(context.ReplaceLevelRandom));
+                control = Regex.Replace(control, "(?m)^CHECKLEVELEX\\s*>\\s*\\d+([\\s\\S]{0,250}?RANDOM\\s+)\\d+", context.ReplaceLevelRandom);
                 // Lower-level checks become "< 0" with RANDOM 1000000, so such branches never pass
                 // on level and rarely by chance.
                 control = Regex.Replace(control, "(?m)^CHECKLEVELEX\\s*<\\s*\\d+([\\s\\S]{0,100}?RANDOM\\s+)\\d+", "CHECKLEVELEX < 0${1}1000000");

@@ -489,14 +489,13 @@ namespace DummyConfiguratorV2 {
             if (createdAccount) WriteAccountFile(accountFile, names);
 
             int afterNames = ReadNameList(nameFile).Count;
-            int afterSections = ReadAccountSections(accountFile).Count;
 
             List<string> actions = new List<string>();
             if (createdName) actions.Add("未检测到目标名单，现已创建。");
             if (createdAccount) actions.Add("账号数量不足，已自动补充账号。");
 
             int appended = EnsureDummyAccounts(accountFile, names);
-            afterSections = ReadAccountSections(accountFile).Count;
+            int afterSections = ReadAccountSections(accountFile).Count;
 
             String summary = "名单 " + afterNames + " 个。";
             if (appended > 0) {

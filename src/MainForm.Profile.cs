@@ -566,16 +566,14 @@ namespace DummyConfiguratorV2
 
             // Switches to the second tab before the long-running steps start.
             if (mainTabs != null) mainTabs.SelectedIndex = 1;
-            bool installOk = RunInstallScript();
             // Settings are not applied when the install script fails, so they are never written
             // onto a partly installed target.
-            if (!installOk)
+            if (!RunInstallScript())
             {
                 MessageBox.Show(this, "安装脚本执行失败。\r\n\r\n日志文件：\r\n" + Path.Combine(packageRoot, "配置器运行日志.txt"), Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
-            bool applyOk = ApplySettings(false);
-            if (applyOk)
+            if (ApplySettings(false))
             {
                 MessageBox.Show(this, "安装并应用完成。\r\n\r\n请重启 M2Server 后测试。", Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
